@@ -84,7 +84,7 @@ namespace DeletePrintSpooler.Tests
 
         private static string Run(params string[] args)
         {
-            StringWriter output = new StringWriter { NewLine = "\n" };
+            StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
 
