@@ -22,6 +22,11 @@ namespace DeletePrintSpooler
         }
 
         /// <summary>
+        /// The most passes a cancel loop waits for a queue to empty: 10 seconds at 200 ms a pass.
+        /// </summary>
+        private const int MaxPasses = 50;
+
+        /// <summary>
         /// Cancels every job on one local printer and reports JobNotFound if its queue was already
         /// empty.
         /// </summary>
@@ -39,10 +44,15 @@ namespace DeletePrintSpooler
             if (printQueue.GetPrintJobInfoCollection().Count() != 0)
             {
                 // Cancel only requests removal, so the queue is re-read until it reports zero
-                // jobs; this never returns while any job refuses to leave, and each pass cancels
-                // again every job still listed.
+                // jobs, and each pass cancels again every job still listed; a job that is still
+                // there after MaxPasses passes is reported as an error.
+                int pass = 0;
+
                 while (printQueue.GetPrintJobInfoCollection().Count() > 0)
                 {
+                    if (++pass > MaxPasses)
+                        throw new InvalidOperationException("ジョブを削除できませんでした。");
+
                     PrintJobInfoCollection printJobInfoCollection = printQueue.GetPrintJobInfoCollection();
 
                     foreach (PrintSystemJobInfo printSystemJobInfo in printJobInfoCollection)
@@ -65,6 +75,7 @@ namespace DeletePrintSpooler
         public ReturnStatus DeleteAllJob()
         {
             int count = 0;
+            bool stuck = false;
 
             LocalPrintServer localPrintServer = new LocalPrintServer();
             PrintQueueCollection printQueueCollection = localPrintServer.GetPrintQueues();
@@ -81,9 +92,18 @@ namespace DeletePrintSpooler
                     // apart from Completed, so it must be added before the cancel loop empties the
                     // queue.
                     count += printQueue2.GetPrintJobInfoCollection().Count();
+                    int pass = 0;
 
+                    // A queue whose jobs are still there after MaxPasses passes is left, so that
+                    // the queues after it are cleared too, and reported as an error at the end.
                     while (printQueue2.GetPrintJobInfoCollection().Count() > 0)
                     {
+                        if (++pass > MaxPasses)
+                        {
+                            stuck = true;
+                            break;
+                        }
+
                         PrintJobInfoCollection printJobInfoCollection = printQueue2.GetPrintJobInfoCollection();
 
                         foreach (PrintSystemJobInfo printSystemJobInfo in printJobInfoCollection)
@@ -93,6 +113,9 @@ namespace DeletePrintSpooler
                     }
                 }
             }
+
+            if (stuck)
+                throw new InvalidOperationException("ジョブを削除できませんでした。");
 
             if (count == 0)
                 return ReturnStatus.JobNotFound;

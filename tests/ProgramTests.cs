@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DeletePrintSpooler.Tests
@@ -64,16 +65,45 @@ namespace DeletePrintSpooler.Tests
         [Fact]
         public void FailingSpoolerCommandIsReportedWithPrinterName()
         {
-            // An lpstat put first on PATH that fails on reading a queue's jobs.
+            // An lpstat that fails on reading a queue's jobs.
+            WithCommand("lpstat", "[ \"$1\" = -o ] && { echo 'lpstat: queue unreadable' >&2; exit 1; }", () =>
+                Assert.Contains("TestOffice: エラー: lpstat: queue unreadable\n", Run("TestOffice")));
+        }
+
+        [Fact]
+        public void JobThatStaysAfterCancelIsReportedAndLaterQueuesAreCleared()
+        {
+            // A cancel that leaves TestLab's jobs in place; TestLab comes before TestOffice.
+            WithCommand("cancel", "case \"$1\" in TestLab-*) exit 0;; esac", () =>
+            {
+                Hold("TestLab", "TestOffice");
+                Task<string> names = Task.Run(() => Run("TestLab", "TestOffice"));
+                Assert.True(names.Wait(TimeSpan.FromMinutes(1)));
+                Assert.Contains("TestLab: エラー: ジョブを削除できませんでした。\nTestOffice: ジョブを削除しました。\n", names.Result);
+
+                Hold("TestOffice");
+                Task<string> all = Task.Run(() => Run("/all"));
+                Assert.True(all.Wait(TimeSpan.FromMinutes(1)));
+                Assert.Contains("エラー: ジョブを削除できませんでした。\n", all.Result);
+                Assert.Equal("", Shell("lpstat -o TestOffice"));
+            });
+        }
+
+        /// <summary>
+        /// Runs the action with a script put first on PATH under a CUPS command's name; the script
+        /// hands on to the real command where it does not stop first.
+        /// </summary>
+        private static void WithCommand(string command, string script, Action action)
+        {
             string folder = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(folder, "lpstat"), "#!/bin/sh\n[ \"$1\" = -o ] && { echo 'lpstat: queue unreadable' >&2; exit 1; }\nexec /usr/bin/lpstat \"$@\"\n");
-            Shell("chmod +x " + folder + "/lpstat");
+            File.WriteAllText(Path.Combine(folder, command), "#!/bin/sh\n" + script + "\nexec /usr/bin/" + command + " \"$@\"\n");
+            Shell("chmod +x " + folder + "/" + command);
             string path = Environment.GetEnvironmentVariable("PATH");
             Environment.SetEnvironmentVariable("PATH", folder + ":" + path);
 
             try
             {
-                Assert.Contains("TestOffice: エラー: lpstat: queue unreadable\n", Run("TestOffice"));
+                action();
             }
             finally
             {
