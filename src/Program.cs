@@ -32,14 +32,15 @@ namespace DeletePrintSpooler
         /// </summary>
         public ReturnStatus DeleteAllJob(string printName)
         {
-            LocalPrintServer localPrintServer = new LocalPrintServer();
+            using LocalPrintServer localPrintServer = new LocalPrintServer();
+            using PrintQueueCollection printQueueCollection = localPrintServer.GetPrintQueues();
 
             // The name check ignores case, so an unknown printer gives PrinterNotFound rather than
             // an exception from GetPrintQueue below.
-            if (localPrintServer.GetPrintQueues().ToList().Find(match => match.Name.ToLower() == printName.ToLower()) == null)
+            if (printQueueCollection.ToList().Find(match => match.Name.ToLower() == printName.ToLower()) == null)
                 return ReturnStatus.PrinterNotFound;
 
-            PrintQueue printQueue = localPrintServer.GetPrintQueue(printName);
+            using PrintQueue printQueue = localPrintServer.GetPrintQueue(printName);
 
             if (printQueue.GetPrintJobInfoCollection().Count() != 0)
             {
@@ -77,14 +78,14 @@ namespace DeletePrintSpooler
             int count = 0;
             bool stuck = false;
 
-            LocalPrintServer localPrintServer = new LocalPrintServer();
-            PrintQueueCollection printQueueCollection = localPrintServer.GetPrintQueues();
+            using LocalPrintServer localPrintServer = new LocalPrintServer();
+            using PrintQueueCollection printQueueCollection = localPrintServer.GetPrintQueues();
 
             foreach (PrintQueue printQueue in printQueueCollection)
             {
                 // Each queue is fetched again by its name so that its job list is read fresh for
                 // this printer.
-                PrintQueue printQueue2 = localPrintServer.GetPrintQueue(printQueue.Name);
+                using PrintQueue printQueue2 = localPrintServer.GetPrintQueue(printQueue.Name);
 
                 if (printQueue2.GetPrintJobInfoCollection().Count() != 0)
                 {

@@ -1,6 +1,6 @@
 // Stand-in for Windows' System.Printing spooler API, which is not on these machines. It holds only
 // what DeletePrintSpooler calls and hands each call on to CUPS through its commands lpstat and
-// cancel.
+// cancel. Its objects hold no spooler handle, so their Dispose has nothing to release.
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace System.Printing
 {
-    public class LocalPrintServer
+    public class LocalPrintServer : IDisposable
     {
         /// <summary>
         /// The local queues: one a line of <c>lpstat -e</c>.
@@ -22,9 +22,11 @@ namespace System.Printing
         {
             return new PrintQueue(printerName);
         }
+
+        public void Dispose() { }
     }
 
-    public class PrintQueue
+    public class PrintQueue : IDisposable
     {
         internal PrintQueue(string name)
         {
@@ -41,11 +43,15 @@ namespace System.Printing
         {
             return new PrintJobInfoCollection(Cups.Run("lpstat", "-o", Name).Select(line => new PrintSystemJobInfo(line.Split(' ')[0])));
         }
+
+        public void Dispose() { }
     }
 
-    public class PrintQueueCollection : List<PrintQueue>
+    public class PrintQueueCollection : List<PrintQueue>, IDisposable
     {
         internal PrintQueueCollection(IEnumerable<PrintQueue> printQueues) : base(printQueues) { }
+
+        public void Dispose() { }
     }
 
     public class PrintJobInfoCollection : List<PrintSystemJobInfo>
