@@ -85,19 +85,19 @@ namespace DeletePrintSpooler
             {
                 // Each queue is fetched again by its name so that its job list is read fresh for
                 // this printer.
-                using PrintQueue printQueue2 = localPrintServer.GetPrintQueue(printQueue.Name);
+                using PrintQueue freshPrintQueue = localPrintServer.GetPrintQueue(printQueue.Name);
 
-                if (printQueue2.GetPrintJobInfoCollection().Count() != 0)
+                if (freshPrintQueue.GetPrintJobInfoCollection().Count() != 0)
                 {
                     // Only the jobs seen on the first read are counted; count tells JobNotFound
                     // apart from Completed, so it must be added before the cancel loop empties the
                     // queue.
-                    count += printQueue2.GetPrintJobInfoCollection().Count();
+                    count += freshPrintQueue.GetPrintJobInfoCollection().Count();
                     int pass = 0;
 
                     // A queue whose jobs are still there after MaxPasses passes is left, so that
                     // the queues after it are cleared too, and reported as an error at the end.
-                    while (printQueue2.GetPrintJobInfoCollection().Count() > 0)
+                    while (freshPrintQueue.GetPrintJobInfoCollection().Count() > 0)
                     {
                         if (++pass > MaxPasses)
                         {
@@ -105,7 +105,7 @@ namespace DeletePrintSpooler
                             break;
                         }
 
-                        PrintJobInfoCollection printJobInfoCollection = printQueue2.GetPrintJobInfoCollection();
+                        PrintJobInfoCollection printJobInfoCollection = freshPrintQueue.GetPrintJobInfoCollection();
 
                         foreach (PrintSystemJobInfo printSystemJobInfo in printJobInfoCollection)
                             printSystemJobInfo.Cancel();
